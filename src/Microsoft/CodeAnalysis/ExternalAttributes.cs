@@ -1,0 +1,7 @@
+namespace Microsoft.CodeAnalysis { internal sealed class EmbeddedAttribute : System.Attribute { } }
+namespace System.Runtime.CompilerServices { [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)] internal sealed class RefSafetyRulesAttribute : Attribute { public RefSafetyRulesAttribute(int version) { Version = version; } public int Version { get; } }
+/// <summary>
+/// Attribute types declared here let the compiler emit nullable metadata into this assembly; only
+/// their names, targets and constructor shapes matter.
+/// </summary>
+[System.AttributeUsage(System.AttributeTargets.Class|System.AttributeTargets.Struct|System.AttributeTargets.Method|System.AttributeTargets.Interface|System.AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)] internal sealed class NullableContextAttribute : Attribute { public NullableContextAttribute(byte flag) { Flag = flag; } public byte Flag { get; } } [System.AttributeUsage(System.AttributeTargets.Class|System.AttributeTargets.Property|System.AttributeTargets.Field|System.AttributeTargets.Event|System.AttributeTargets.Parameter|System.AttributeTargets.ReturnValue|System.AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)] internal sealed class NullableAttribute : Attribute { public readonly byte[] NullableFlags; public NullableAttribute(byte a) { NullableFlags = new byte[] { a }; } public NullableAttribute(byte[] a) { NullableFlags = a; } } }
