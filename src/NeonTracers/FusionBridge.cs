@@ -35,19 +35,19 @@ internal static class FusionBridge
         MultiplayerHooking.OnStartedServer -= Reset; MultiplayerHooking.OnJoinedServer -= Reset; MultiplayerHooking.OnDisconnected -= Reset;
         MultiplayerHooking.OnPlayerJoined -= Joined; MultiplayerHooking.OnPlayerLeft -= Left; pending.Clear(); budgets.Clear(); mod = null;
     }
-    private static void Joined(PlayerID id) { Announce(); Queue(new(VisualOp.Hello, 0, 0, default, default, null)); }
+    private static void Joined(PlayerID id) { Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null)); }
     private static void Left(PlayerID id) { budgets.Remove(id.SmallID); mod?.RemovePeer(id.SmallID); }
     private static void Reset()
     {
         pending.Clear(); budgets.Clear(); epoch = Guid.NewGuid(); sequence = 0; wasConnected = Connected;
-        mod?.ResetNetworkSession(); Announce(); Queue(new(VisualOp.Hello, 0, 0, default, default, null));
+        mod?.ResetNetworkSession(); Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null));
     }
     public static void SceneChanged()
     {
         // Unlike Reset, peer budgets survive a scene change because the same players are still
         // connected.
         pending.Clear(); epoch = Guid.NewGuid(); sequence = 0; mod?.ResetNetworkPeers();
-        Announce(); Queue(new(VisualOp.Hello, 0, 0, default, default, null));
+        Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null));
     }
     public static void Announce() { if (mod != null) Queue(new(VisualOp.Settings, 0, 0, default, mod.OwnSettings, null)); }
     public static void Queue(VisualCommand command)
@@ -55,7 +55,7 @@ internal static class FusionBridge
         if (!Connected || mod == null) return;
         // Past 512 queued commands the backlog is dropped and replaced by ClearAll, so peers wipe
         // visuals they can no longer be kept in sync with.
-        if (pending.Count >= 512) { pending.Clear(); pending.Add(new(VisualOp.ClearAll, 0, 0, default, default, null)); }
+        if (pending.Count >= 512) { pending.Clear(); pending.Add(new(VisualOp.Clear, 0, 0, default, default, null)); }
         pending.Add(command);
     }
     public static void Tick()
@@ -66,7 +66,7 @@ internal static class FusionBridge
         if (!Connected) return;
         // Settings and Hello are re-sent every 5 seconds so peers that missed a packet still catch
         // up.
-        if (UnityEngine.Time.unscaledTime >= nextSettings) { nextSettings = UnityEngine.Time.unscaledTime + 5; Announce(); Queue(new(VisualOp.Hello, 0, 0, default, default, null)); }
+        if (UnityEngine.Time.unscaledTime >= nextSettings) { nextSettings = UnityEngine.Time.unscaledTime + 5; Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null)); }
         if (UnityEngine.Time.unscaledTime < nextFlush || pending.Count == 0) return;
         // Flushes run at most about 30 times per second, each sending up to 4 packets.
         nextFlush = UnityEngine.Time.unscaledTime + .033333335f;

@@ -17,6 +17,8 @@ using Object = UnityEngine.Object;
 using Random = System.Random;
 using Vector3 = UnityEngine.Vector3;
 
+[assembly: MelonInfo(typeof(NeonTracers.TracerMod), "Neon Tracers", "0.3.3", "NeonTracers")]
+
 namespace NeonTracers;
 
 public sealed class TracerMod : MelonMod
