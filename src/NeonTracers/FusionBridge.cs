@@ -53,7 +53,7 @@ internal static class FusionBridge
     public static void Queue(VisualCommand command)
     {
         if (!Connected || mod == null) return;
-        // Past 512 queued commands the backlog is dropped and replaced by ClearAll, so peers wipe
+        // Past 512 queued commands the backlog is dropped and replaced by Clear, so peers wipe
         // visuals they can no longer be kept in sync with.
         if (pending.Count >= 512) { pending.Clear(); pending.Add(new(VisualOp.Clear, 0, 0, default, default, null)); }
         pending.Add(command);
@@ -64,7 +64,7 @@ internal static class FusionBridge
         // anything is sent.
         if (Connected != wasConnected) Reset();
         if (!Connected) return;
-        // Settings and Hello are re-sent every 5 seconds so peers that missed a packet still catch
+        // Settings and RequestSettings are re-sent every 5 seconds so peers that missed a packet still catch
         // up.
         if (UnityEngine.Time.unscaledTime >= nextSettings) { nextSettings = UnityEngine.Time.unscaledTime + 5; Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null)); }
         if (UnityEngine.Time.unscaledTime < nextFlush || pending.Count == 0) return;
