@@ -62,7 +62,14 @@ internal sealed class Game : IDisposable
     public static T Menu<T>(string name) where T : Element => Walk(Page.Root).OfType<T>().Single(e => e.Name == name);
     private static IEnumerable<Element> Walk(Page page) => page.Elements.Concat(page.IndexPages).SelectMany(e => e is Page p ? Walk(p).Prepend(e) : [e]);
 
+    /// <summary>Runs frames until the condition holds, by default at most 400 (4.4 s of game time).</summary>
+    public static void Until(Func<bool> done, int frames = 400)
+    {
+        for (int i = 0; i < frames && !done(); i++) { Frames(1); Thread.Sleep(5); }
+        Assert.True(done());
+    }
+
     public string Saved(string name) => File.ReadAllLines(MelonPreferences.FilePath).Single(l => l.StartsWith(name + " =")).Split(" = ")[1];
 
-    public void Dispose() { MelonMod.Unload(Mod); Loopback.Leave(); }
+    public void Dispose() { Loopback.Leave(); MelonMod.Unload(Mod); }
 }

@@ -143,8 +143,11 @@ public static class Loopback
         Connected = Hosting = false;
         listener?.Stop(); listener = null;
         Server?.Close(); Server = null;
-        foreach (var client in clients.Values) client.Close();
-        lock (players) { clients.Clear(); players.Clear(); }
+        lock (players)
+        {
+            foreach (var client in clients.Values) client.Close();
+            clients.Clear(); players.Clear();
+        }
         MultiplayerHooking.Disconnected();
     }
 
@@ -193,7 +196,7 @@ public static class Loopback
 
     internal static void Broadcast(byte sender, string handler, byte[] bytes, byte except)
     {
-        foreach (var (id, client) in clients.ToArray()) if (id != except) SendMessage(client, sender, handler, bytes);
+        lock (players) foreach (var (id, client) in clients) if (id != except) SendMessage(client, sender, handler, bytes);
     }
 
     /// <summary>Handles on the main thread what the connections received since the last frame.</summary>
@@ -203,7 +206,8 @@ public static class Loopback
         {
             var (from, kind, fields) = item;
             // What an earlier session's connection left behind is dropped.
-            if (!Connected || (Hosting ? !clients.ContainsValue(from) : from != Server)) continue;
+            bool current; lock (players) current = Connected && (Hosting ? clients.ContainsValue(from) : from == Server);
+            if (!current) continue;
             if (Hosting) HandleAtServer(from, kind, fields);
             else HandleAtClient(kind, fields);
         }
@@ -222,8 +226,11 @@ public static class Loopback
                 Broadcast(from.Id, handler, bytes, from.Id);
                 break;
             case Peer.Closed:
-                lock (players) { clients.Remove(from.Id); players.Remove(from.Id); }
-                foreach (var other in clients.Values) other.Send(Peer.Left, w => w.Write(from.Id));
+                lock (players)
+                {
+                    clients.Remove(from.Id); players.Remove(from.Id);
+                    foreach (var other in clients.Values) other.Send(Peer.Left, w => w.Write(from.Id));
+                }
                 MultiplayerHooking.PlayerLeft(new(from.Id, from.Name));
                 break;
         }
