@@ -22,9 +22,13 @@ internal sealed class Game : IDisposable
     public readonly Gun Gun;
     public readonly RigManager Rig;
     public readonly MelonMod Mod;
+    /// <summary>What the mod and the hosts print while the game runs.</summary>
+    public readonly StringWriter Log = new();
+    private static readonly TextWriter console = Console.Out;
 
     public Game(string? folder = null, string? saved = null)
     {
+        Console.SetOut(Log);
         Loopback.Leave();
         foreach (var t in Object.FindObjectsOfType<Transform>()) Object.Destroy(t.gameObject);
         Page.Root.RemoveAll();
@@ -71,5 +75,10 @@ internal sealed class Game : IDisposable
 
     public string Saved(string name) => File.ReadAllLines(MelonPreferences.FilePath).Single(l => l.StartsWith(name + " =")).Split(" = ")[1];
 
-    public void Dispose() { Loopback.Leave(); MelonMod.Unload(Mod); }
+    public void Dispose()
+    {
+        Loopback.Leave();
+        MelonMod.Unload(Mod);
+        Console.SetOut(console);
+    }
 }

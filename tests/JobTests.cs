@@ -15,6 +15,7 @@ public class JobTests
         var game = new Game();
         Assert.Same(game.Mod, TracerMod.Instance);
         Assert.Equal("1", game.Saved("VisualRevision"));
+        Assert.Contains("Ready: BoneMenu > Neon Tracers", game.Log.ToString());
         Assert.Contains(Page.Root.Elements, e => e.Name == "Neon Tracers");
         Assert.NotNull(ModuleMessageManager.GetHandlerByType(typeof(TracerFusionMessage)));
         game.Fire();

@@ -85,45 +85,38 @@ public class NetworkTests
     [Fact]
     public void Job9_AnotherPlayersShotsAreReplayedWithTheirSettingsUntilRemoved()
     {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+        using var game = new Game();
+        using var bob = HostWithBob();
+        void Shot(uint id)
         {
-            using var game = new Game();
-            using var bob = HostWithBob();
-            void Shot(uint id)
-            {
-                bob.Send(new(VisualOp.Settings, Settings: Red), new(VisualOp.Spawn, id, 0, new(0, 1, 0), Red),
-                    new(VisualOp.Point, id, .5f, new(0, 1, 20)), new(VisualOp.Point, id, 1, new(0, 1, 40)));
-                Game.Until(() => Game.Lines.Length == 3);
-            }
-            Shot(1);
-            Game.Frames(30);
-            Assert.Equal(.05f, Game.Core.startWidth);
-            Assert.Equal(.025f, Game.Lines[0].endColor.g, 3);
-            Assert.InRange(Game.Points(Game.Core)[^1].z, 4, 12);
-
-            bob.SendBytes([3, 1, 2]);
-            bob.SendBytes([9]);
-            bob.SendBytes(VisualProtocol.Encode(new(Guid.NewGuid(), 1, [new(VisualOp.Spawn, 2, 0, default, Red)], "Elsewhere")));
-            Game.Until(() => bob.Has(VisualOp.Settings));
-            var answered = bob.Received.Count;
-            bob.Send(new VisualCommand(VisualOp.RequestSettings));
-            Game.Until(() => bob.Received.Skip(answered).Any(p => p.Commands.Any(c => c.Op == VisualOp.Settings)), 30);
-            Assert.Equal(3, Game.Lines.Length);
-            Assert.Single(output.ToString().Split('\n'), l => l.Contains("Ignored tracer network data"));
-
-            bob.Send(new VisualCommand(VisualOp.Clear));
-            Game.Until(() => Game.Lines.Length == 0);
-            Shot(3);
-            bob.Send(new VisualCommand(VisualOp.Settings, Settings: Red with { Enabled = false }));
-            Game.Until(() => Game.Lines.Length == 0);
-            Shot(4);
-            bob.Dispose();
-            Game.Until(() => Game.Lines.Length == 0);
+            bob.Send(new(VisualOp.Settings, Settings: Red), new(VisualOp.Spawn, id, 0, new(0, 1, 0), Red),
+                new(VisualOp.Point, id, .5f, new(0, 1, 20)), new(VisualOp.Point, id, 1, new(0, 1, 40)));
+            Game.Until(() => Game.Lines.Length == 3);
         }
-        finally { Console.SetOut(console); }
+        Shot(1);
+        Game.Frames(30);
+        Assert.Equal(.05f, Game.Core.startWidth);
+        Assert.Equal(.025f, Game.Lines[0].endColor.g, 3);
+        Assert.InRange(Game.Points(Game.Core)[^1].z, 4, 12);
+
+        bob.SendBytes([3, 1, 2]);
+        bob.SendBytes([9]);
+        bob.SendBytes(VisualProtocol.Encode(new(Guid.NewGuid(), 1, [new(VisualOp.Spawn, 2, 0, default, Red)], "Elsewhere")));
+        Game.Until(() => bob.Has(VisualOp.Settings));
+        var answered = bob.Received.Count;
+        bob.Send(new VisualCommand(VisualOp.RequestSettings));
+        Game.Until(() => bob.Received.Skip(answered).Any(p => p.Commands.Any(c => c.Op == VisualOp.Settings)), 30);
+        Assert.Equal(3, Game.Lines.Length);
+        Assert.Single(game.Log.ToString().Split('\n'), l => l.Contains("Ignored tracer network data"));
+
+        bob.Send(new VisualCommand(VisualOp.Clear));
+        Game.Until(() => Game.Lines.Length == 0, 30);
+        Shot(3);
+        bob.Send(new VisualCommand(VisualOp.Settings, Settings: Red with { Enabled = false }));
+        Game.Until(() => Game.Lines.Length == 0, 30);
+        Shot(4);
+        bob.Dispose();
+        Game.Until(() => Game.Lines.Length == 0, 30);
     }
 
     [Fact]
@@ -141,22 +134,15 @@ public class NetworkTests
     [Fact]
     public void FusionBridgeDropsOversizePacketsAndPacketsOverTheSendersBudgetUnread()
     {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            using var game = new Game();
-            Loopback.Host(0, "Alice");
-            FusionBridge.Receive(5, new byte[12001]);
-            Assert.DoesNotContain("Ignored", output.ToString());
-            // 64 settings commands make 1440 bytes, so 22 packets fit the 32768-byte budget and the 23rd does not.
-            var epoch = Guid.NewGuid();
-            for (int n = 1; n <= 23; n++)
-                FusionBridge.Receive(5, VisualProtocol.Encode(new(epoch, (ulong)n, Enumerable.Repeat(new VisualCommand(VisualOp.Settings, Settings: Red with { Brightness = n }), 64).ToArray(), "Test")));
-            Assert.Contains("Amber / Standard / brightness 22", PlayerPage().Select(n => n.Replace("Red", "Amber")));
-        }
-        finally { Console.SetOut(console); }
+        using var game = new Game();
+        Loopback.Host(0, "Alice");
+        FusionBridge.Receive(5, new byte[12001]);
+        Assert.DoesNotContain("Ignored", game.Log.ToString());
+        // 64 settings commands make 1440 bytes, so 22 packets fit the 32768-byte budget and the 23rd does not.
+        var epoch = Guid.NewGuid();
+        for (int n = 1; n <= 23; n++)
+            FusionBridge.Receive(5, VisualProtocol.Encode(new(epoch, (ulong)n, Enumerable.Repeat(new VisualCommand(VisualOp.Settings, Settings: Red with { Brightness = n }), 64).ToArray(), "Test")));
+        Assert.Contains("Red / Standard / brightness 22", PlayerPage());
     }
 
     [Fact]
