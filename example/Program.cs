@@ -57,7 +57,7 @@ while (Console.ReadLine() is { } line)
             case "show": Show(); break;
             case "level" when words.Length == 2:
                 FusionSceneManager.Barcode = words[1];
-                Hooking.LoadLevel(new(words[1], words[1]));
+                Hooking.LoadLevel(new(words[1]));
                 Console.WriteLine($"Level {words[1]} loaded");
                 break;
             case "host" when words.Length == 3: Loopback.Host(Count(words), words[2]); Console.WriteLine($"Hosting on 127.0.0.1:{Loopback.Port} as {words[2]} (id 0)"); break;

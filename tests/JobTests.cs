@@ -127,7 +127,7 @@ public class JobTests
 
         Action<LevelInfo> fireWhileLoading = _ => game.Gun.Fire();
         Hooking.OnLevelLoading += fireWhileLoading;
-        Hooking.LoadLevel(new("Next", "Next"));
+        Hooking.LoadLevel(new("Next"));
         Hooking.OnLevelLoading -= fireWhileLoading;
         Game.Frames(1);
         Assert.Empty(Game.Lines);
@@ -168,7 +168,7 @@ public class JobTests
         using var game = new Game();
         game.Fire();
         Assert.NotEmpty(Game.Lines);
-        Hooking.LoadLevel(new("Next", "Next"));
+        Hooking.LoadLevel(new("Next"));
         Assert.Empty(Game.Lines);
         game.Fire();
         Assert.NotEmpty(Game.Lines);

@@ -50,7 +50,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void Job8_AClientSendsToTheServer()
+    public async Task Job8_AClientSendsToTheServer()
     {
         using var game = new Game(saved: "VisualRicochets = False\n");
         var server = new TcpListener(IPAddress.Loopback, 0);
@@ -63,7 +63,7 @@ public class NetworkTests
             return alice;
         });
         Loopback.Join(((IPEndPoint)server.LocalEndpoint).Port, "Bob");
-        var host = accepted.Result;
+        var host = await accepted;
         game.Fire();
         Game.Frames(20);
         var ops = new List<VisualOp>();
@@ -76,7 +76,7 @@ public class NetworkTests
                 ops.AddRange(VisualProtocol.Decode(frame.ReadBytes(frame.ReadInt32())).Commands.Select(c => c.Op));
             }
         });
-        Assert.True(reading.Wait(5000));
+        await reading.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains(VisualOp.Spawn, ops);
         Assert.Contains(VisualOp.Stop, ops);
         server.Stop();

@@ -4,7 +4,7 @@ using Il2CppSLZ.Marrow;
 
 namespace BoneLib;
 
-public sealed record LevelInfo(string barcode, string title);
+public sealed record LevelInfo(string barcode);
 
 public static class Player
 {

@@ -10,7 +10,7 @@ using LabFusion.Utilities;
 
 namespace LabFusion.Network;
 
-public enum NetworkChannel { Reliable, Unreliable }
+public enum NetworkChannel { Reliable }
 public enum CommonMessageRoutes { ReliableToOtherClients }
 
 public static class NetworkInfo

@@ -25,7 +25,6 @@ public abstract class MelonMod
 {
     public MelonLogger LoggerInstance { get; } = new();
     public Harmony HarmonyInstance { get; private set; } = null!;
-    public MelonInfoAttribute Info { get; private set; } = null!;
     public virtual void OnInitializeMelon() { }
     public virtual void OnLateUpdate() { }
     public virtual void OnDeinitializeMelon() { }
@@ -37,7 +36,6 @@ public abstract class MelonMod
     {
         var info = assembly.GetCustomAttribute<MelonInfoAttribute>() ?? throw new InvalidOperationException($"{assembly.GetName().Name} has no MelonInfo.");
         var mod = (MelonMod)Activator.CreateInstance(info.Type)!;
-        mod.Info = info;
         mod.LoggerInstance.name = info.Name;
         mod.HarmonyInstance = new(info.Author + "." + info.Name);
         mod.LoggerInstance.Msg($"{info.Name} v{info.Version} by {info.Author}");

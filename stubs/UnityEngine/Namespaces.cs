@@ -1,7 +1,7 @@
 // Stand-ins for the Unity namespaces that the mod imports beside UnityEngine (not rebuilt).
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }
 
 namespace UnityEngine.Events

@@ -23,7 +23,6 @@ public class Object
     public static T[] FindObjectsOfType<T>() where T : Object =>
         GameObject.scene.SelectMany(go => go.components).OfType<T>().ToArray();
     public static implicit operator bool(Object? target) => target is { destroyed: false };
-    public override string ToString() => name;
 }
 
 public class Component : Object

@@ -13,7 +13,6 @@ public struct Vector3(float x, float y, float z)
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Math.Clamp(t, 0, 1);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public readonly float this[int axis] => axis == 0 ? x : axis == 1 ? y : z;
     public override readonly string ToString() => FormattableString.Invariant($"({x:0.##}, {y:0.##}, {z:0.##})");
@@ -56,7 +55,7 @@ public struct LayerMask
     public int value;
 }
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { Ignore }
 
 public static class Time
 {

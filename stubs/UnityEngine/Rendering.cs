@@ -8,9 +8,9 @@ public class Shader : Object
 }
 
 public enum TextureFormat { RGBA32 }
-public enum TextureWrapMode { Repeat, Clamp }
-public enum FilterMode { Point, Bilinear }
-public enum LineAlignment { View, TransformZ }
+public enum TextureWrapMode { Clamp }
+public enum FilterMode { Bilinear }
+public enum LineAlignment { View }
 
 public class Texture : Object
 {
