@@ -64,8 +64,8 @@ internal static class FusionBridge
         // anything is sent.
         if (Connected != wasConnected) Reset();
         if (!Connected) return;
-        // Settings and RequestSettings are re-sent every 5 seconds so peers that missed a packet still catch
-        // up.
+        // Settings and RequestSettings are re-sent every 5 seconds so peers that missed a packet
+        // still catch up.
         if (UnityEngine.Time.unscaledTime >= nextSettings) { nextSettings = UnityEngine.Time.unscaledTime + 5; Announce(); Queue(new(VisualOp.RequestSettings, 0, 0, default, default, null)); }
         if (UnityEngine.Time.unscaledTime < nextFlush || pending.Count == 0) return;
         // Flushes run at most about 30 times per second, each sending up to 4 packets.
