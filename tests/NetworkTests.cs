@@ -71,9 +71,9 @@ public class NetworkTests
         {
             while (!ops.Contains(VisualOp.Stop) && host.Read() is { } frame && frame.ReadByte() == Peer.Message)
             {
-                Assert.Equal(1, frame.ReadByte());
-                frame.ReadString();
-                ops.AddRange(VisualProtocol.Decode(frame.ReadBytes(frame.ReadInt32())).Commands.Select(c => c.Op));
+                var message = Loopback.ReadMessage(frame);
+                Assert.Equal(1, message.Sender);
+                ops.AddRange(VisualProtocol.Decode(message.Bytes).Commands.Select(c => c.Op));
             }
         });
         await reading.WaitAsync(TimeSpan.FromSeconds(5));

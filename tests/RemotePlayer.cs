@@ -23,12 +23,7 @@ internal sealed class RemotePlayer : IDisposable
         new Thread(() =>
         {
             while (peer.Read() is { } frame)
-            {
-                if (frame.ReadByte() != Peer.Message) continue;
-                frame.ReadByte();
-                frame.ReadString();
-                Received.Enqueue(VisualProtocol.Decode(frame.ReadBytes(frame.ReadInt32())));
-            }
+                if (frame.ReadByte() == Peer.Message) Received.Enqueue(VisualProtocol.Decode(Loopback.ReadMessage(frame).Bytes));
         }) { IsBackground = true }.Start();
     }
 
@@ -36,8 +31,7 @@ internal sealed class RemotePlayer : IDisposable
     public bool Has(VisualOp op) => Commands.Any(c => c.Op == op);
 
     public void Send(params VisualCommand[] commands) => SendBytes(VisualProtocol.Encode(new(epoch, ++sequence, commands, "Test")));
-    public void SendBytes(byte[] bytes) =>
-        peer.Send(Peer.Message, w => { w.Write(Id); w.Write(typeof(TracerFusionMessage).FullName!); w.Write(bytes.Length); w.Write(bytes); });
+    public void SendBytes(byte[] bytes) => Loopback.SendMessage(peer, Id, typeof(TracerFusionMessage).FullName!, bytes);
 
     public void Dispose() => peer.Close();
 }

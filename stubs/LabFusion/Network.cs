@@ -193,6 +193,8 @@ public static class Loopback
 
     internal static void SendMessage(Peer? to, byte sender, string handler, byte[] bytes) =>
         to?.Send(Peer.Message, w => { w.Write(sender); w.Write(handler); w.Write(bytes.Length); w.Write(bytes); });
+    internal static (byte Sender, string Handler, byte[] Bytes) ReadMessage(BinaryReader fields) =>
+        (fields.ReadByte(), fields.ReadString(), fields.ReadBytes(fields.ReadInt32()));
 
     internal static void Broadcast(byte sender, string handler, byte[] bytes, byte except)
     {
@@ -220,8 +222,7 @@ public static class Loopback
             case Peer.Joined: MultiplayerHooking.PlayerJoined(new(from.Id, from.Name)); break;
             case Peer.Message:
                 // The sender is the connection's own id, whatever the frame claims.
-                fields!.ReadByte();
-                string handler = fields.ReadString(); var bytes = fields.ReadBytes(fields.ReadInt32());
+                var (_, handler, bytes) = ReadMessage(fields!);
                 ModuleMessageManager.Deliver(from.Id, handler, bytes);
                 Broadcast(from.Id, handler, bytes, from.Id);
                 break;
@@ -251,8 +252,8 @@ public static class Loopback
                 if (goneName != null) MultiplayerHooking.PlayerLeft(new(gone, goneName));
                 break;
             case Peer.Message:
-                byte sender = fields!.ReadByte();
-                ModuleMessageManager.Deliver(sender, fields.ReadString(), fields.ReadBytes(fields.ReadInt32()));
+                var message = ReadMessage(fields!);
+                ModuleMessageManager.Deliver(message.Sender, message.Handler, message.Bytes);
                 break;
             case Peer.Closed: Leave(); break;
         }
