@@ -94,7 +94,7 @@ public class RuleTests
         byte[] Edit(Action<List<byte>> edit) { var copy = bytes.ToList(); edit(copy); return copy.ToArray(); }
         foreach (var bad in new[]
                  {
-                     Edit(b => b[0] = 2), Edit(b => b.Add(0)), Edit(b => b.RemoveAt(b.Count - 1)), new byte[12001],
+                     Edit(b => b[0] = 2), Edit(b => b.Add(0)), Edit(b => b.RemoveAt(b.Count - 1)), bytes[..10], new byte[12001],
                      VisualProtocol.Encode(packet with { Commands = [all[2] with { Id = 0 }] }),
                      VisualProtocol.Encode(packet with { Commands = [all[5] with { Path = Flight(.2f, .4f, .3f) }] }),
                  })

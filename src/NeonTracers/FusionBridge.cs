@@ -74,13 +74,12 @@ internal static class FusionBridge
         {
             // A packet takes at most 64 commands and about 8000 estimated bytes: 32 of header,
             // then 80 per command plus 16 per path point. A 20-point path counts 400, so 19 of
-            // them fit. A single command above the limit makes count 0, and that batch goes out
-            // empty without leaving the queue.
+            // them fit. A single command above the limit goes out alone, so the queue moves on.
             int count = 0, estimate = 32;
             while (count < pending.Count && count < 64)
             {
                 var p = pending[count]; int size = 80 + (p.Path?.Length ?? 0) * 16;
-                if (estimate + size > 8000) break;
+                if (count > 0 && estimate + size > 8000) break;
                 estimate += size; count++;
             }
             var commands = pending.GetRange(0, count).ToArray(); pending.RemoveRange(0, count);

@@ -84,7 +84,7 @@ internal static class VisualProtocol
         using var stream = new MemoryStream(bytes, false);
         using var r = new BinaryReader(stream);
         if (r.ReadByte() != 3) throw new InvalidDataException("Unsupported protocol; all players need Neon Tracers 0.3.3.");
-        var epoch = new Guid(r.ReadBytes(16));
+        var epoch = new Guid(r.ReadBytes(16) is { Length: 16 } rawEpoch ? rawEpoch : throw new EndOfStreamException());
         ulong sequence = r.ReadUInt64();
 
         var sceneBytes = r.ReadUInt16();
