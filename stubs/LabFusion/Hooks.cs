@@ -1,4 +1,4 @@
-// Stand-in for LabFusion's multiplayer events and scene (not rebuilt).
+// Stand-in for LabFusion's multiplayer events (not rebuilt).
 using LabFusion.Player;
 
 namespace LabFusion.Utilities;

@@ -19,13 +19,7 @@ public abstract class ModuleMessageHandler
 
 public static class ModuleManager
 {
-    private static readonly Dictionary<Type, Module> modules = [];
-    public static void RegisterModule<T>() where T : Module, new()
-    {
-        var module = new T();
-        modules[typeof(T)] = module;
-        module.Register();
-    }
+    public static void RegisterModule<T>() where T : Module, new() => new T().Register();
 }
 
 public static class ModuleMessageManager

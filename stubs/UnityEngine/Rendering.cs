@@ -1,5 +1,5 @@
-// Stand-in for Unity's rendering (not rebuilt): nothing is drawn; shaders, textures, materials and
-// line renderers keep what they are given so the game side can read it back.
+// Stand-in for Unity's rendering (not rebuilt): nothing is drawn and textures keep no pixels;
+// shaders, materials and line renderers keep what they are given so the game side can read it back.
 namespace UnityEngine;
 
 public class Shader : Object
@@ -20,11 +20,9 @@ public class Texture : Object
 
 public class Texture2D : Texture
 {
-    private Color[] pixels;
-    public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) => pixels = new Color[width * height];
-    public bool isReadable { get; private set; } = true;
-    public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-    public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => isReadable = !makeNoLongerReadable;
+    public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { }
+    public void SetPixels(Color[] colors) { }
+    public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 }
 
 public class Material(Shader shader) : Object
