@@ -600,14 +600,10 @@ public sealed class TracerMod : MelonMod
         // The counter only advances in every-N mode; last-five and every-round modes do not use
         // it.
         if (!lastFive.Value && !everyRound.Value) projectileCount++;
-        bool showLocal = true;
-        bool lastMag = lastFive.Value;
-        bool everyRd = everyRound.Value;
-        int em = every.Value;
         // A magazine count older than 2 s or missing is passed as null, leaving the decision to
         // TracerSelection.
         int? rounds = lastFive.Value ? ReadMagazineSnapshot(sourceGun) : null;
-        if (!TracerSelection.ShouldTrace(showLocal, lastMag, everyRd, em, rounds, shot))
+        if (!TracerSelection.ShouldTrace(true, lastFive.Value, everyRound.Value, every.Value, rounds, shot))
             return;
         var trace = AllocateTrace();
         if (trace == null)
