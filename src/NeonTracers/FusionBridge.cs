@@ -76,7 +76,7 @@ internal static class FusionBridge
             // then 80 per command plus 16 per path point. A 20-point path counts 400, so 19 of
             // them fit. A single command above the limit goes out alone, so the queue moves on.
             int count = 0, estimate = 32;
-            while (count < pending.Count && count < 64)
+            while (count < pending.Count && count < VisualProtocol.MaxCommands)
             {
                 var p = pending[count]; int size = 80 + (p.Path?.Length ?? 0) * 16;
                 if (count > 0 && estimate + size > 8000) break;
@@ -95,7 +95,7 @@ internal static class FusionBridge
     {
         // Packets over 12000 bytes are dropped before touching the sender's budget, so they cost
         // nothing and are never decoded.
-        if (mod == null || !Connected || bytes.Length > 12000) return;
+        if (mod == null || !Connected || bytes.Length > VisualProtocol.MaxBytes) return;
         float now = UnityEngine.Time.unscaledTime; var budget = budgets.TryGetValue(sender, out var existing) ? existing : (Tokens: 32768d, Time: now);
         // Token bucket per sender: refills at 96000 bytes per second up to 32768. After 0.2 s idle
         // an empty bucket holds 19200 tokens; a backwards clock adds nothing thanks to Math.Max.

@@ -119,10 +119,10 @@ public sealed class TracerMod : MelonMod
         {
             // A second point 0.22 m along the incoming direction gives receivers a launch
             // direction, since their Draw takes it from replayed point index 1.
-            var anchor = origin + t.IncomingDirection * .22f;
+            var anchor = origin + t.IncomingDirection * LaunchStreak.Length;
             // The tiny time of 0.0005 s places this anchor just after the spawn sample and before
             // any real point sent at a later age.
-            FusionBridge.Queue(new(VisualOp.Point, t.NetworkId, 0.0005f, ToNumerics(anchor), default));
+            FusionBridge.Queue(new(VisualOp.Point, t.NetworkId, LaunchStreak.SeedTime, ToNumerics(anchor), default));
         }
     }
     private void SendPoint(Trace t)
@@ -153,7 +153,7 @@ public sealed class TracerMod : MelonMod
         List<FlightPoint> path = [new(age, position)];
         // At most 96 samples, the same cap as Trace keeps on its point list, and never past the
         // chosen lifetime.
-        while (consumed < lifetime && path.Count < 96)
+        while (consumed < lifetime && path.Count < VisualProtocol.MaxPath)
         {
             // Steps of 0.02 s; the last step is shortened so the consumed time lands exactly on
             // lifetime, e.g. 1.13 s gives 56 full steps and one of 0.01 s.
