@@ -214,10 +214,10 @@ public sealed class TracerMod : MelonMod
 
     private void RemovePeerVisuals(byte owner)
     {
-        foreach (var id in remoteVisuals.Keys.Where(k => k.Item1 == owner).ToArray())
+        foreach (var key in remoteVisuals.Keys.Where(k => k.Item1 == owner).ToArray())
         {
-            remoteVisuals[id].Hide();
-            remoteVisuals.Remove(id);
+            remoteVisuals[key].Hide();
+            remoteVisuals.Remove(key);
         }
 
         if (peers.TryGetValue(owner, out var peer)) peer.Tracks.Clear();
@@ -288,13 +288,13 @@ public sealed class TracerMod : MelonMod
 
     private void CleanRemoteVisuals()
     {
-        foreach (var pair in remoteVisuals
+        foreach (var key in remoteVisuals
                      .Where(p => !p.Value.Busy)
                      .Select(p => p.Key)
                      .ToArray())
         {
-            remoteVisuals.Remove(pair);
-            if (peers.TryGetValue(pair.Item1, out var state)) state.Tracks.Remove(pair.Item2);
+            remoteVisuals.Remove(key);
+            if (peers.TryGetValue(key.Item1, out var state)) state.Tracks.Remove(key.Item2);
         }
     }
 

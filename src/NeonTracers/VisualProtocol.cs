@@ -106,11 +106,11 @@ internal static class VisualProtocol
             if (op > VisualOp.Clear) throw new InvalidDataException("Unknown operation.");
             var settings = op is VisualOp.Settings or VisualOp.Spawn ? ReadSettings(r) : default;
             uint id = 0;
-            var time = new FlightPoint();
+            var point = new FlightPoint();
             if (op is VisualOp.Spawn or VisualOp.Point or VisualOp.Stop or VisualOp.Ricochet)
             {
                 id = r.ReadUInt32();
-                time = ReadPoint(r);
+                point = ReadPoint(r);
                 // Zero never names a track, so spawned tracks and their follow-ups always use a
                 // nonzero ID.
                 if (id == 0) throw new InvalidDataException("Invalid visual ID.");
@@ -123,7 +123,7 @@ internal static class VisualProtocol
                 path = new FlightPoint[length];
                 // Starting just below the command time lets the first path point equal it, while
                 // later points must rise strictly.
-                float last = time.Time - .00001f;
+                float last = point.Time - .00001f;
                 for (int p = 0; p < length; p++)
                 {
                     path[p] = ReadPoint(r);
@@ -131,7 +131,7 @@ internal static class VisualProtocol
                     last = path[p].Time;
                 }
             }
-            commands[i] = new VisualCommand(op, id, time.Time, time.Position, settings, path);
+            commands[i] = new VisualCommand(op, id, point.Time, point.Position, settings, path);
         }
         // Leftover bytes mean a framing mismatch, so the whole packet is refused rather than
         // partly used.
