@@ -13,9 +13,3 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction<T0, T1, T2>(Action<T0, T1, T2> action) => new(action);
     }
 }
-
-namespace Il2CppInterop.Runtime.InteropTypes.Arrays
-{
-    // The mod imports this namespace; the il2cpp arrays it holds are not used here.
-    internal static class Unused { }
-}
