@@ -87,8 +87,8 @@ internal static class FusionBridge
             using var message = NetMessage.ModuleCreate<TracerFusionMessage>(bytes, CommonMessageRoutes.ReliableToOtherClients, LocalId);
             // The host broadcasts to every client but itself; a client sends to the server, which
             // relays it.
-            if (NetworkInfo.IsHost) MessageSender.BroadcastMessageExcept(LocalId, LabFusion.Network.NetworkChannel.Reliable, message, false);
-            else MessageSender.SendToServer(LabFusion.Network.NetworkChannel.Reliable, message);
+            if (NetworkInfo.IsHost) MessageSender.BroadcastMessageExcept(LocalId, NetworkChannel.Reliable, message, false);
+            else MessageSender.SendToServer(NetworkChannel.Reliable, message);
         }
     }
     public static void Receive(byte sender, byte[] bytes)
