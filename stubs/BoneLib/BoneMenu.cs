@@ -17,11 +17,10 @@ public sealed class FunctionElement(string name, Color color, Action? callback) 
 }
 
 /// <summary>A value element: setting stores the value within its bounds, then calls the callback.</summary>
-public sealed class ValueElement<T>(string name, Color color, T value, T increment, T min, T max, Action<T> callback)
+public sealed class ValueElement<T>(string name, Color color, T value, T min, T max, Action<T> callback)
     : Element(name, color) where T : IComparable<T>
 {
     public T Value { get; private set; } = value;
-    public T Increment { get; } = increment;
     public T Min { get; } = min;
     public T Max { get; } = max;
     public void Set(T value)
@@ -70,8 +69,8 @@ public sealed class Page(string name, Color color, int maxElements = 0) : Elemen
     public FunctionElement CreateFunction(string name, Color color, Action? callback) => Add(new FunctionElement(name, color, callback));
     public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new BoolElement(name, color, value, callback));
     public ValueElement<int> CreateInt(string name, Color color, int value, int increment, int min, int max, Action<int> callback) =>
-        Add(new ValueElement<int>(name, color, value, increment, min, max, callback));
+        Add(new ValueElement<int>(name, color, value, min, max, callback));
     public ValueElement<float> CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback) =>
-        Add(new ValueElement<float>(name, color, value, increment, min, max, callback));
+        Add(new ValueElement<float>(name, color, value, min, max, callback));
     public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback) => Add(new EnumElement(name, color, value, callback));
 }
